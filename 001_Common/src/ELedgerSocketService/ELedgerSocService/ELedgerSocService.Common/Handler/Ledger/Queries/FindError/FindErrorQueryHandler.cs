@@ -1,0 +1,367 @@
+using MediatR;
+using belbeDor.ELedger.Socket.Common.Entities;
+using belbeDor.ELedger.Socket.Common.Exceptions;
+using belbeDor.ELedger.Socket.Common.Repositories;
+using System.Text;
+using belbeDor.ELedger.Socket.Entities;
+
+namespace belbeDor.ELedger.Socket.Common.Handler.Ledger.Queries.FindError
+{
+    public class FindErrorQuery : IRequest<List<belbeDor.ELedger.Socket.Common.Exceptions.Error>>
+    {
+        public string QueryBase64String { get; set; }
+        public string ConnectionString { get; set; }
+        public string Period { get; set; }
+        public string Year { get; set; }
+        public int ErpID { get; set; }
+        public string TaxNumber { get; set; }
+        public string BranchNumber { get; set; }
+        public bool IsBranch { get; set; }
+        public List<CompanyErpSettingFieldResponse> fieldList { get; set; }
+        public DateTime FiscalYearStart { get; set; }
+        public DateTime FiscalYearEnd { get; set; }
+        public bool PaymentMethodControl { get; set; }
+        public int LineCount { get; set; }
+        public class FindErrorQueryHandler : IRequestHandler<FindErrorQuery, List<belbeDor.ELedger.Socket.Common.Exceptions.Error>>
+        {
+            private readonly LedgerRepostiory ledgerRepostiory;
+            public FindErrorQueryHandler(LedgerRepostiory ledgerRepostiory)
+            {
+                this.ledgerRepostiory = ledgerRepostiory;
+            }
+            public async Task<List<belbeDor.ELedger.Socket.Common.Exceptions.Error>> Handle(FindErrorQuery request, CancellationToken cancellationToken)
+            {
+                var bytes = Convert.FromBase64String(request.QueryBase64String);
+                var query = Encoding.UTF8.GetString(bytes);
+                DateTime startDate = new DateTime(Convert.ToInt32(request.Year), Convert.ToInt32(request.Period), 1, 0, 0, 0);
+                DateTime endData = startDate.AddMonths(1).AddSeconds(-1);
+                query = query.Replace("@StartDate", "'" + startDate.ToString("yyyy-MM-dd") + "'").Replace("@EndDate", "'" + endData.ToString("yyyy-MM-dd") + "'");
+
+
+                foreach (var fd in request.fieldList)
+                {
+                    query = query.Replace(fd.Key, fd.Value);
+                }
+
+
+                var data = await ledgerRepostiory.GetModel(request.ConnectionString, query);
+                var groupedData = data.GroupBy(x => new
+                {
+                    x.EntryNumber,
+                    x.EnteredDate,
+                    x.EntryNumberCounter
+                }).Select(group => new GroupedELedgerLine
+                {
+                    EntryNumber = group.Key.EntryNumber,
+                    EnteredDate = group.Key.EnteredDate,
+                    Entries = group.OrderByDescending(entry => entry.DebitCreditCode).ThenBy(entry => entry.SubAccountID).ToList()
+                }).ToList();
+
+                decimal debitTotal = 0;
+                decimal creditTotal = 0;
+                int productCount = 0;
+                int documentCount = 0;
+                bool control = false;
+
+
+                List<string> paymetMethodControlMainAccountID = new List<string>()
+                {
+                    "100",
+                    "101",
+                    "102",
+                    "103",
+                    "108",
+                    "121",
+                    "321"
+                };
+                List<string> debitCreditCodeList = new List<string>()
+                {
+                    "C",
+                    "D"
+                };
+
+                var errors = new List<belbeDor.ELedger.Socket.Common.Exceptions.Error>();
+
+                List<string> controlDocumentNumbers = new List<string>();
+                List<string> controlDocumentType = new List<string>();
+                List<string> controlPaymentMethodType = new List<string>();
+
+                bool closingControl = true;
+                bool entryNumberCounterControl = true;
+
+
+                #region EntryNumberCounterControl
+                if (!int.TryParse(groupedData.Last().Entries.First().EntryNumberCounter, out int lastEntryNumberCounter))
+                {
+                    errors.Add(CreateError.Create("0000", ErrorCodes.InvalidEntryNumberCounter));
+                }
+                if (!int.TryParse(groupedData.First().Entries.First().EntryNumberCounter, out int firstEntryNumberCounter))
+                {
+                    errors.Add(CreateError.Create("0000", ErrorCodes.InvalidEntryNumberCounter));
+                }
+
+                #endregion
+
+
+                foreach (var entryGroup in groupedData)
+                {
+                    foreach (var servis in entryGroup.Entries)
+                    {
+                        //FirstMonthFirstItemDescriptionControl
+                        if ((servis.EnteredDate.Month == request.FiscalYearStart.Month && closingControl) && (servis.DetailComment != "Açılış Fişi" && servis.DetailComment != "Açilis Fisi"))
+                        {
+                            errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.InvalidFirstMonthFirstItemDescription));
+                        }
+
+                        //LastMonthLastItemDescriptionControl
+                        if (servis.EnteredDate.Month == request.FiscalYearEnd.Month && entryGroup == groupedData.Last() && servis.DetailComment != "Kapanış Fişi")
+                        {
+                            errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.InvalidLastMonthLastItemDescription));
+                        }
+
+                        // BalanceControl
+                        if (servis.DebitCreditCode == "C")
+                        {
+                            creditTotal += servis.Amount;
+                        }
+                        else
+                        {
+                            debitTotal += servis.Amount;
+                        }
+
+                        //DocumentFiscalPeriodControl
+                        if (servis.EnteredDate.Year.ToString() != request.Year || servis.EnteredDate.Month.ToString("D2") != request.Period)
+                        {
+                            errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.InvalidDocumentFiscalPeriod));
+
+                        }
+
+                        // EnteredDateFiscalYearRangeControl
+                        if (!(servis.EnteredDate >= request.FiscalYearStart && servis.EnteredDate <= request.FiscalYearEnd))
+                        {
+                            errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.FistalYearDoesNotMatchEnteredDate));
+                        }
+
+                        //PaymentMethodControl
+                        if(request.PaymentMethodControl)
+                        {                          
+                            if (paymetMethodControlMainAccountID.Contains(servis.MainAccountID) && string.IsNullOrEmpty(servis.PaymentMethod))
+                            {
+                                string period = request.Period;
+                                string startDateMonthPeriod = request.FiscalYearStart.Month.ToString("D2");
+                                string endDateMonthPeriod = request.FiscalYearEnd.Month.ToString("D2");
+                                if (!(period == startDateMonthPeriod && firstEntryNumberCounter == 1))
+                                {
+                                    if (!(period == endDateMonthPeriod && lastEntryNumberCounter == firstEntryNumberCounter))
+                                    {
+                                        errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.MissingPaymentMethod));
+                                    }
+
+                                }
+                            }                            
+                        }
+                        
+                        //TaxNumberControl
+                        if (servis.TaxNumber != request.TaxNumber)
+                        {
+                            //error
+                            errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.InvalidTaxNumber));
+                        }
+
+                        ////BranchNumberControl
+                        if (request.IsBranch && servis.BranchNumber != request.BranchNumber)
+                        {
+                            //error
+                            errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.InvalidBranchNumber));
+                        }
+
+                        //EnteredByControl
+                        int enteredByLenght = !string.IsNullOrEmpty(servis.EnteredBy) ? servis.EnteredBy.Length : 0;
+                        if (enteredByLenght < 3)
+                        {
+                            //error
+                            errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.MissingEnteredBy));
+                        }
+
+                        //MainAccountID Control
+                        int mainAccountIDLenght = !string.IsNullOrEmpty(servis.MainAccountID) ? servis.MainAccountID.Length : 0;
+                        if (mainAccountIDLenght < 3)
+                        {
+                            //error
+                            errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.MissingMainAccountID));
+                        }
+                        int mainAccountIDResult;
+                        if (!int.TryParse(servis.MainAccountID, out mainAccountIDResult))
+                        {
+                            //error
+                            errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.InvalidMainAccountIDFormat));
+                        }
+
+                        //DebitCreditCodeControl
+                        if (string.IsNullOrEmpty(servis.DebitCreditCode))
+                        {
+                            //error
+                            errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.MissingDebitCreditCode));
+                        }
+                        else if (!debitCreditCodeList.Contains(servis.DebitCreditCode))
+                        {
+                            //error
+                            errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.InvalidDebitCreditCodeFormat));
+                        }
+
+                        //SubAccountIDFormatControl
+                        if (string.IsNullOrEmpty(servis.SubAccountID))
+                        {
+                            //error
+                            errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.MissingSubAccountID));
+                        }
+                        else if (servis.SubAccountID.Substring(0, 3) != servis.MainAccountID)
+                        {
+                            //error
+                            errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.InvalidSubAccountIDFormat));
+                        }
+
+                        //SubAccountDescriptionControl
+                        if (string.IsNullOrEmpty(servis.SubAccountDescription))
+                        {
+                            //error
+                            errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.MissingSubAccountDescription));
+                        }
+
+                        //MainAccountDescriptionControl
+                        if (string.IsNullOrEmpty(servis.MainAccountDescription))
+                        {
+                            //error
+                            errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.MissingMainAccountDescription));
+                        }
+
+                        //AmountFormatControl
+                        if (servis.Amount <= 0)
+                        {
+                            errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.InvalidAmountFormat));
+                        }
+
+                        //DocumentControl
+                        if (servis.DocumentDate != DateTime.MinValue && string.IsNullOrEmpty(servis.DocumentType))
+                        {
+                            errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.InvalidDocumentType));
+                        }
+                        if ((servis.DocumentType == "invoice" || servis.DocumentType == "other"))
+                        {
+                            if(string.IsNullOrEmpty(servis.DocumentNumber))
+                            {
+                                errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.InvalidDocumentTypeFormat));
+                            }
+
+                            if(servis.DocumentDate == DateTime.MinValue)
+                            {
+                                errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.InvalidDocumentTypeFormat));
+                            }
+
+                            if ((entryGroup.EnteredDate - servis.DocumentDate)?.Days > 10 || (servis.DocumentDate - entryGroup.EnteredDate)?.Days > 10)
+                            {
+                                errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.InvalidTransactionDate));
+                            }
+                        }
+                        if (!string.IsNullOrEmpty(servis.DocumentNumber) && string.IsNullOrEmpty(servis.DocumentType))
+                        {
+                            errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.MissingDocumentType));
+                        }
+                        if (servis.DocumentType == "other" && string.IsNullOrEmpty(servis.DocumentTypeDescription))
+                        {
+                            errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.MissingDocumentTypeDescription));
+                        }
+                        if (!string.IsNullOrEmpty(servis.DocumentNumber))
+                        {
+                            documentCount++;
+                            control = true;
+                            if (!controlDocumentNumbers.Contains(servis.DocumentNumber))
+                            {
+                                controlDocumentNumbers.Add(servis.DocumentNumber);
+                            }
+
+                        }
+                        if (!string.IsNullOrEmpty(servis.DocumentType) && !controlDocumentType.Contains(servis.DocumentType))
+                        {
+                            controlDocumentType.Add(servis.DocumentType);
+                        }
+                        if (!string.IsNullOrEmpty(servis.PaymentMethod) && !controlPaymentMethodType.Contains(servis.PaymentMethod))
+                        {
+                            controlPaymentMethodType.Add(servis.PaymentMethod);
+                        }
+
+                        //EntryNumberControl
+
+                        if (string.IsNullOrEmpty(servis.EntryNumberCounter))
+                        {
+                            servis.EntryNumberCounter = "0";
+                        }
+                        if (entryNumberCounterControl && firstEntryNumberCounter != Convert.ToInt32(servis.EntryNumberCounter))
+                        {
+                            //error
+
+                            errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.InvalidVoucherOrder));
+                            entryNumberCounterControl = false;
+                        }
+                        productCount++;
+                        servis.LineNumber = productCount.ToString();
+                    }
+
+                    closingControl = false;
+                    if (controlDocumentNumbers.Count > 1)
+                    {
+                        errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.DuplicateDocumentNumbers));
+                    }
+
+                    if (controlDocumentType.Count > 1)
+                    {
+                        errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.DuplicateDocumentType));
+                    }
+
+                    if (documentCount != entryGroup.Entries.Count() && control)
+                    {
+                        errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.InvalidDocumentNumber));
+                    }
+
+                    if (controlPaymentMethodType.Count > 1)
+                    {
+                        errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.DuplicatePaymentType));
+                    }
+
+
+                    controlDocumentNumbers.Clear();
+                    controlDocumentType.Clear();
+                    controlPaymentMethodType.Clear();
+
+                    //BalanceControl
+                    if (debitTotal != creditTotal)
+                    {
+                        errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.UnbalancedDebitCreditTotal));
+                    }
+
+                    //LineCountControl
+                    if (entryGroup.Entries.Count() > request.LineCount)
+                    {
+                        errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.InvalidProductCount));
+                    }
+
+                    //TooFewProductsControl
+                    if (entryGroup.Entries.Count() < 2)
+                    {
+                        errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.TooFewProducts));
+                    }
+
+
+
+                    documentCount = 0;
+                    debitTotal = 0;
+                    creditTotal = 0;
+                    control = false;
+                }
+
+
+                return errors.Distinct(new ErrorEqualityComparer()).ToList();
+            }
+        }
+    }
+}
