@@ -33,7 +33,10 @@ namespace belbeDor.Exceptions.Descriptions
             {ErrorCodes.LedgerStructureError,"Defter Yapısında Hata"},
             {ErrorCodes.LedgerCreationIsInProgress,"Defter Oluşturma İşlemi Devam Ediyor"},
             {ErrorCodes.CertificatesDoNotMatch,"Sertifikalar Eşleşmiyor."},
-            {ErrorCodes.SignError,"İmzalama Hatalı."}
+            {ErrorCodes.SignError,"İmzalama Hatalı."},
+            {ErrorCodes.B1,"İşlem Sırasında Hata Oluştu."},
+            {ErrorCodes.BadRequest,"Hatalı İstek."},
+            {ErrorCodes.Validation_Error,"Doğrulama Hatası."}
 
         };
         public static string Get(ErrorCodes errorCode) => messages[errorCode];
