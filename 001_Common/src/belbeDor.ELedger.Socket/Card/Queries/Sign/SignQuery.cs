@@ -1,4 +1,5 @@
 using MediatR;
+using belbeDor.ELedger.Socket.Common.Handler.Card;
 using belbeDor.ELedger.Socket.Common.Interfaces;
 using belbeDor.ELedger.Socket.Common.Shared;
 using belbeDor.ELedger.Socket.Entities;

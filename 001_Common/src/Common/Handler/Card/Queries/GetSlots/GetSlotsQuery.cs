@@ -51,7 +51,7 @@ namespace belbeDor.ELedger.Socket.Common.Handler.Card.Queries.GetSlots
                     Console.WriteLine(e.Message);
                     Error
                            .Create("HATALI ISTEK")
-                           .WithCode(Exceptions.Codes.ErrorCodes.B1)
+                           .WithCode(belbeDor.Exceptions.Codes.ErrorCodes.B1)
                            .WithDetail("Bir hata oluştu : " + e.Message)
                            .AutoThrow();
                     throw new Exception("HATA");

@@ -1,6 +1,5 @@
 using FluentValidation;
 using MediatR;
-using belbeDor.ELedger.Socket.Common.Extensions;
 using belbeDor.ELedger.Socket.Common.Interfaces;
 using belbeDor.ELedger.Socket.Entities;
 using belbeDor.Exceptions;

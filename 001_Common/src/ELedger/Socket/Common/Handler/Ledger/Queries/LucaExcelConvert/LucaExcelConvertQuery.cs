@@ -20,7 +20,6 @@ namespace belbeDor.ELedger.Socket.Common.Handler.Ledger.Queries.LucaExcelConvert
                 var worksheetValues = new List<List<string>>();
                 if(extension == ".zip")
                 {
-                    ExcelPackage.LicenseContext = LicenseContext.NonCommercial;
                     using (var stream = request.Excel.OpenReadStream())
                     using (var archive = new ZipArchive(stream))
                     {
@@ -62,8 +61,6 @@ namespace belbeDor.ELedger.Socket.Common.Handler.Ledger.Queries.LucaExcelConvert
                 }
                 else
                 {
-                    ExcelPackage.LicenseContext = LicenseContext.NonCommercial;
-                    ExcelPackage.LicenseContext = LicenseContext.NonCommercial;
                     using (var memoryStream = new MemoryStream())
                     {
                         request.Excel.CopyTo(memoryStream);
