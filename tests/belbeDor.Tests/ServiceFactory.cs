@@ -5,14 +5,17 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
+using belbeDor.ELedger.Socket.Common.Shared;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace belbeDor.Tests;
 
 /// <summary>
-/// The service as its users start it in Development, with a
+/// The service as its users start it in Development, with SQLite in the ERP database's place and a
 /// SoftHSM2 token of its own (its own SOFTHSM2_CONF) holding an RSA key and its certificate.
 /// </summary>
 public class ServiceFactory : WebApplicationFactory<Program>
@@ -50,6 +53,7 @@ public class ServiceFactory : WebApplicationFactory<Program>
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         builder.UseSetting("ASPNETCORE_ENVIRONMENT", "Development");
+        builder.ConfigureTestServices(services => services.AddSingleton<IDBContext, SqliteDBContext>());
     }
 
     public async Task<(int Status, JsonElement Body)> Post(string route, object body)

@@ -357,6 +357,7 @@ namespace belbeDor.ELedger.Socket.Common.Handler.Ledger.Queries.FindError
                     debitTotal = 0;
                     creditTotal = 0;
                     control = false;
+                    firstEntryNumberCounter++;
                 }
 
 
