@@ -5,11 +5,8 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
-using belbeDor.ELedger.Socket.Common.Shared;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.AspNetCore.TestHost;
-using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace belbeDor.Tests;
@@ -53,7 +50,7 @@ public class ServiceFactory : WebApplicationFactory<Program>
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         builder.UseSetting("ASPNETCORE_ENVIRONMENT", "Development");
-        builder.ConfigureTestServices(services => services.AddSingleton<IDBContext, SqliteDBContext>());
+        builder.UseSetting("ErpDatabase", "Sqlite");
     }
 
     public async Task<(int Status, JsonElement Body)> Post(string route, object body)

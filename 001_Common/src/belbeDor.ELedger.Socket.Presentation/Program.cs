@@ -19,7 +19,10 @@ builder.Services.AddMediatR(configuration => configuration.RegisterServicesFromA
 builder.Services.AddValidationBehavior();
 builder.Services.AddErrorExceptionMiddleware();
 builder.Services.AddSingleton<ICardService, CardService>();
-builder.Services.AddSingleton<IDBContext, DBContext>();
+if (builder.Configuration["ErpDatabase"] == "Sqlite")
+	builder.Services.AddSingleton<IDBContext, SqliteDBContext>();
+else
+	builder.Services.AddSingleton<IDBContext, DBContext>();
 builder.Services.AddScoped<LedgerRepostiory>();
 builder.Services.AddScoped<ILedgerRepository, LedgerRepostiory>();
 
