@@ -138,6 +138,7 @@ public class LedgerTests
     [InlineData(2, "DebitCreditCode", "B", ErrorCodes.InvalidDebitCreditCodeFormat)]
     [InlineData(2, "SubAccountID", null, ErrorCodes.MissingSubAccountID)]
     [InlineData(2, "SubAccountID", "120.01", ErrorCodes.InvalidSubAccountIDFormat)]
+    [InlineData(2, "SubAccountID", "10", ErrorCodes.InvalidSubAccountIDFormat)]
     [InlineData(2, "SubAccountDescription", "", ErrorCodes.MissingSubAccountDescription)]
     [InlineData(2, "MainAccountDescription", "", ErrorCodes.MissingMainAccountDescription)]
     [InlineData(2, "Amount", "0", ErrorCodes.InvalidAmountFormat)]
@@ -166,11 +167,14 @@ public class LedgerTests
     }
 
     [Fact]
-    public async Task FindError_checks_voucher_order_and_line_count()
+    public async Task FindError_checks_voucher_counters_order_and_line_count()
     {
         var lines = Month();
         lines.ForEach(line => line["EntryNumberCounter"] = line["EntryNumberCounter"] == "2" ? "3" : "1");
         Assert.Contains(await FindError(lines), error => error.Code == (int)ErrorCodes.InvalidVoucherOrder && error.EntryNumber == "Y2");
+        lines[2]["EntryNumberCounter"] = lines[3]["EntryNumberCounter"] = "2a";
+        Assert.Contains(await FindError(lines), error => error.Code == (int)ErrorCodes.InvalidEntryNumberCounter && error.EntryNumber == "Y2");
+        Assert.Equal(new[] { ((int)ErrorCodes.InvalidEntryNumberCounter, "0000") }, (await FindError(Month(), "02")).Select(error => (error.Code, error.EntryNumber)));
 
         Assert.Equal(new[] { "Y1", "Y2" }, (await FindError(Month(), lineCount: 1)).Where(error => error.Code == (int)ErrorCodes.InvalidProductCount).Select(error => error.EntryNumber));
         Assert.Contains(await FindError(Month().Take(3).ToList()), error => error.Code == (int)ErrorCodes.TooFewProducts && error.EntryNumber == "Y2");

@@ -91,11 +91,11 @@ namespace belbeDor.ELedger.Socket.Common.Handler.Ledger.Queries.FindError
 
 
                 #region EntryNumberCounterControl
-                if (!int.TryParse(groupedData.Last().Entries.First().EntryNumberCounter, out int lastEntryNumberCounter))
+                if (!int.TryParse(groupedData.LastOrDefault()?.Entries.First().EntryNumberCounter, out int lastEntryNumberCounter))
                 {
                     errors.Add(CreateError.Create("0000", ErrorCodes.InvalidEntryNumberCounter));
                 }
-                if (!int.TryParse(groupedData.First().Entries.First().EntryNumberCounter, out int firstEntryNumberCounter))
+                if (!int.TryParse(groupedData.FirstOrDefault()?.Entries.First().EntryNumberCounter, out int firstEntryNumberCounter))
                 {
                     errors.Add(CreateError.Create("0000", ErrorCodes.InvalidEntryNumberCounter));
                 }
@@ -215,7 +215,7 @@ namespace belbeDor.ELedger.Socket.Common.Handler.Ledger.Queries.FindError
                             //error
                             errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.MissingSubAccountID));
                         }
-                        else if (servis.SubAccountID.Substring(0, 3) != servis.MainAccountID)
+                        else if (servis.SubAccountID.Length < 3 || servis.SubAccountID.Substring(0, 3) != servis.MainAccountID)
                         {
                             //error
                             errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.InvalidSubAccountIDFormat));
@@ -296,7 +296,11 @@ namespace belbeDor.ELedger.Socket.Common.Handler.Ledger.Queries.FindError
                         {
                             servis.EntryNumberCounter = "0";
                         }
-                        if (entryNumberCounterControl && firstEntryNumberCounter != Convert.ToInt32(servis.EntryNumberCounter))
+                        if (!int.TryParse(servis.EntryNumberCounter, out int entryNumberCounter))
+                        {
+                            errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.InvalidEntryNumberCounter));
+                        }
+                        else if (entryNumberCounterControl && firstEntryNumberCounter != entryNumberCounter)
                         {
                             //error
 
