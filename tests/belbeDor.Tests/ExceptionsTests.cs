@@ -11,6 +11,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 using Xunit;
 
 namespace belbeDor.Tests;
@@ -54,11 +55,24 @@ public class ExceptionsTests
         public PingValidator() => RuleFor(ping => ping.Name).NotEmpty().WithMessage("Ad boş olamaz.");
     }
 
-    private static async Task<HttpResponseMessage> Serve(RequestDelegate handler, string path = "/")
+    /// <summary>The exceptions the service logs.</summary>
+    private class LoggedExceptions : List<Exception>, ILoggerProvider, ILogger
+    {
+        public ILogger CreateLogger(string categoryName) => this;
+        public IDisposable BeginScope<TState>(TState state) => null;
+        public bool IsEnabled(LogLevel logLevel) => true;
+        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter) => Add(exception);
+        public void Dispose() { }
+    }
+
+    private readonly LoggedExceptions logged = new();
+
+    private async Task<HttpResponseMessage> Serve(RequestDelegate handler, string path = "/")
     {
         using var host = await new HostBuilder().ConfigureWebHost(web => web.UseTestServer()
             .ConfigureServices(services =>
             {
+                services.AddSingleton<ILoggerProvider>(logged);
                 services.AddErrorExceptionMiddleware();
                 services.AddValidationBehavior();
                 services.AddMediatR(configuration => configuration.RegisterServicesFromAssemblyContaining<Ping>());
@@ -94,6 +108,16 @@ public class ExceptionsTests
         var body = await response.Content.ReadFromJsonAsync<JsonElement>();
         Assert.True(body.TryGetProperty("message", out _));
         Assert.Equal(JsonValueKind.Array, body.GetProperty("errors").ValueKind);
+    }
+
+    [Fact]
+    public async Task Middleware_logs_the_unexpected_exception_that_was_thrown()
+    {
+        var thrown = new InvalidOperationException("HATA");
+
+        await Serve(_ => throw thrown);
+
+        Assert.Contains(thrown, logged);
     }
 
     [Fact]

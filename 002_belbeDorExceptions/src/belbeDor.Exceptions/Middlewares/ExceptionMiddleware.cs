@@ -33,6 +33,7 @@ namespace belbeDor.Exceptions.Middlewares
         {
             var statusCode = HttpStatusCode.BadRequest;
             bool sendTrace = false;
+            var thrownException = exception;
             switch (exception.GetType().Name)
             {
                 case nameof(BadRequestException):
@@ -74,7 +75,7 @@ namespace belbeDor.Exceptions.Middlewares
 
             if (sendTrace)
             {
-                logger.LogError(exception, "Beklenmeyen Bir Hata Oluştu. {UserId} {CompanyID} {TaxNumber} {Name}",
+                logger.LogError(thrownException, "Beklenmeyen Bir Hata Oluştu. {UserId} {CompanyID} {TaxNumber} {Name}",
                     context.User.FindFirst("sub")?.Value ?? context.User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value ?? "Anonymous",
                     context.User.FindFirst("CompanyID")?.Value,
                     context.User.FindFirst("TaxNumber")?.Value,
