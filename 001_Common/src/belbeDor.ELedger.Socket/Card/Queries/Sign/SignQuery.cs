@@ -56,7 +56,6 @@ namespace belbeDor.ELedger.Socket.Card.Queries.Sign
 					if (request.FileType == "KB" || request.FileType == "YB")
 					{
 						xmlString = ZipUtility.UnzipToStringAsync(fileBase64).Result;
-						string oldSize = default(string);
 
 						XmlDocument doc = new XmlDocument();
 						var nsmgr = new XmlNamespaceManager(doc.NameTable);
@@ -65,7 +64,6 @@ namespace belbeDor.ELedger.Socket.Card.Queries.Sign
 						var node = doc.SelectSingleNode("//gl-bus:measurableQuantity", nsmgr);
 						if (node != null)
 						{
-							oldSize = node.InnerText;
 							node.InnerText = request.Size;
 						}
 
@@ -87,7 +85,7 @@ namespace belbeDor.ELedger.Socket.Card.Queries.Sign
 						xmlTransforms.addTransform(new Transform(context, TransformType.ENVELOPED.Url));
 
 						signature.addDocument("", "text/xml", xmlTransforms, context.Config.AlgorithmsConfig.DigestMethod, false);
-						signature.QualifyingProperties.SignedSignatureProperties.SigningTime = new System.Nullable<DateTime>(DateTime.Now);
+						signature.QualifyingProperties.SignedSignatureProperties.SigningTime = DateTime.Now;
 						signature.addKeyInfo(selectedCertificate.eCertificate);
 						signature.sign(selectedCertificate.baseSigner);
 						var signatureBase64 = Convert.ToBase64String(signature.SignatureValue);
@@ -97,9 +95,9 @@ namespace belbeDor.ELedger.Socket.Card.Queries.Sign
 
 						var us = new CultureInfo("en-US");
 						decimal sizeMb = Convert.ToDecimal(fileContent.Length) / 1048576;
-						decimal wrongCulture = System.Math.Floor(sizeMb * 100) / 100;
-						string hasChange = wrongCulture.ToString("0.00", us);
-						response = new SignResponse { SignatureValueBase64 = signatureBase64, ZipXml = zipXml, Size = hasChange };
+						decimal truncatedSizeMb = Math.Floor(sizeMb * 100) / 100;
+						string size = truncatedSizeMb.ToString("0.00", us);
+						response = new SignResponse { SignatureValueBase64 = signatureBase64, ZipXml = zipXml, Size = size };
 					}
 					return response;
 				}

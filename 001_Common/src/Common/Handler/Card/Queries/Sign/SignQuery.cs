@@ -88,11 +88,10 @@ namespace belbeDor.ELedger.Socket.Common.Handler.Card.Queries.Sign
                         XmlNode measurableQuantityNode = xmlDoc.SelectSingleNode("//gl-bus:measurableQuantity", nsManager);
                         if (measurableQuantityNode != null)
                         {
-                            string measurableQuantityText = measurableQuantityNode.InnerText;
                             measurableQuantityNode.InnerText = request.Size;
                         }
-                        XmlElement que = xmlDoc.DocumentElement;
-                        que.InnerXml += "<ds:SignatureValue>" + request.SignatureValue + "</ds:SignatureValue>";
+                        XmlElement root = xmlDoc.DocumentElement;
+                        root.InnerXml += "<ds:SignatureValue>" + request.SignatureValue + "</ds:SignatureValue>";
                         text = xmlDoc.InnerXml;
                     }
 
@@ -120,19 +119,17 @@ namespace belbeDor.ELedger.Socket.Common.Handler.Card.Queries.Sign
                         byte[] resultFile = Encoding.UTF8.GetBytes(xDoc.InnerXml);
 
                         byte[] zipByte = ZipUtility.AddZipAsync(resultFile, request.FileName).Result;
-                        CultureInfo invC = new CultureInfo("en-US");
+                        CultureInfo usCulture = new CultureInfo("en-US");
                         decimal totalMB = Convert.ToDecimal(resultFile.Length) / 1048576;
-                        var Sizes = Math.Floor(totalMB * 100) / 100;
-                        var sizessss = Sizes.ToString("0.00", invC);
+                        var truncatedMB = Math.Floor(totalMB * 100) / 100;
+                        var size = truncatedMB.ToString("0.00", usCulture);
 
-                        var Response = new SignResponse
+                        return new SignResponse
                         {
                             SignatureValueBase64 = imzaDegeriBase64,
                             ZipXml = zipByte,
-                            Size = sizessss
+                            Size = size
                         };
-
-                        return Response;
                     }
                 }
                 catch (Exception e)
