@@ -40,7 +40,7 @@ namespace belbeDor.ELedger.Socket.Card.Queries.GetCertificate
 						return cardService.SetSelectedTestSlot(request.Terminal, request.PinCode);
 					}
 
-					var result = cardService.SetSelectedSlot(request.Terminal);
+					cardService.SetSelectedSlot(request.Terminal);
 					var certificate = cardService.GetSelectedSlotCertificates();
 					if (!certificate.Any())
 					{
@@ -50,7 +50,7 @@ namespace belbeDor.ELedger.Socket.Card.Queries.GetCertificate
 						.AutoThrow();
 					}
 					var loginResult = cardService.SelectedSlotLogin(request.PinCode);
-					var baseResult2 = cardService.GetBase(certificate.First());
+					cardService.GetBase(certificate.First());
 
 					if (loginResult != "success")
 					{
