@@ -61,20 +61,20 @@ namespace belbeDor.ELedger.Socket.Common.Handler.Ledger.Queries.GetLedger
                 }
 
                 // Query ekleme
-                var QueryMain = request.CompanyErpSettingField.LedgerQueryBase64.FirstOrDefault(x => x.Name == "Defter Sorgusu").QueryBase64String;
-                var QueryBase64SByteMain = Convert.FromBase64String(QueryMain);
-                var QueryBase64StringMain = Encoding.UTF8.GetString(QueryBase64SByteMain);
+                var MainQueryBase64 = request.CompanyErpSettingField.LedgerQueryBase64.FirstOrDefault(x => x.Name == "Defter Sorgusu").QueryBase64String;
+                var MainQueryBytes = Convert.FromBase64String(MainQueryBase64);
+                var MainQueryText = Encoding.UTF8.GetString(MainQueryBytes);
                 var StartDate = request.CompanyErpSettingField.StartDate;
                 var EndDate = request.CompanyErpSettingField.EndDate;
 
-                var Queryss = QueryBase64StringMain
+                var MainQuery = MainQueryText
                 .Replace("@StartDate", $"'{StartDate:yyyy-MM-dd}'")
                 .Replace("@EndDate", $"'{EndDate:yyyy-MM-dd}'");
                 foreach (var item in request.CompanyErpSettingField.fieldList)
                 {
-                    Queryss = Queryss.Replace(item.Key, item.Value);
+                    MainQuery = MainQuery.Replace(item.Key, item.Value);
                 }
-                var model = await ledgerRepository.GetModel(request.CompanyErpSettingField.ConnectionString, Queryss);
+                var model = await ledgerRepository.GetModel(request.CompanyErpSettingField.ConnectionString, MainQuery);
 
                 // CSV dosyası olarak zip'e eklenecek
                 var defaultDate = new DateTime(1900, 1, 1);
@@ -135,8 +135,7 @@ namespace belbeDor.ELedger.Socket.Common.Handler.Ledger.Queries.GetLedger
                     // Zip dosyasını Base64 string olarak kaydet
                     byte[] csvFileBytesFinal = csvMemoryStream.ToArray();
 
-                    var AccountInformationPer = Convert.ToBase64String(csvFileBytesFinal);
-                    return AccountInformationPer;
+                    return Convert.ToBase64String(csvFileBytesFinal);
                 }
             }
 
