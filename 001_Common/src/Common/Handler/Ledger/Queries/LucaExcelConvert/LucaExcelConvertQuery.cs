@@ -197,7 +197,6 @@ namespace belbeDor.ELedger.Socket.Common.Handler.Ledger.Queries.LucaExcelConvert
                                 {
                                     line.MainAccountDescription = line.MainAccountDescription.Replace("\n", "").Replace("\r", "");
                                 }
-                                var empty = "";
                                 writer.WriteField(line.LineNumber);
                                 writer.WriteField(line.EnteredBy);
                                 writer.WriteField(line.EnteredDate);
@@ -215,10 +214,10 @@ namespace belbeDor.ELedger.Socket.Common.Handler.Ledger.Queries.LucaExcelConvert
                                 writer.WriteField(line.DocumentNumber);
                                 if(line.DocumentDate == new DateTime(1900, 1, 1))
                                 {
-                                    writer.WriteField(empty);
+                                    writer.WriteField("");
                                 } else if(line.DocumentDate == new DateTime(1899, 12, 30))
                                 {
-                                    writer.WriteField(empty);
+                                    writer.WriteField("");
                                 } else
                                 {
                                     writer.WriteField(line.DocumentDate);
@@ -228,7 +227,7 @@ namespace belbeDor.ELedger.Socket.Common.Handler.Ledger.Queries.LucaExcelConvert
                                 writer.WriteField(line.PostingDate);
                                 writer.WriteField(line.DocumentReferance);
                                 writer.WriteField(request.TaxNumber);
-                                writer.WriteField(Convert.ToString(""));
+                                writer.WriteField("");
                                 writer.NextRecord();
                             }
                             streamWriter.Flush();
