@@ -34,8 +34,8 @@ namespace belbeDor.ELedger.Socket.Common.Handler.Ledger.Queries.FindError
                 var bytes = Convert.FromBase64String(request.QueryBase64String);
                 var query = Encoding.UTF8.GetString(bytes);
                 DateTime startDate = new DateTime(Convert.ToInt32(request.Year), Convert.ToInt32(request.Period), 1, 0, 0, 0);
-                DateTime endData = startDate.AddMonths(1).AddSeconds(-1);
-                query = query.Replace("@StartDate", "'" + startDate.ToString("yyyy-MM-dd") + "'").Replace("@EndDate", "'" + endData.ToString("yyyy-MM-dd") + "'");
+                DateTime endDate = startDate.AddMonths(1).AddSeconds(-1);
+                query = query.Replace("@StartDate", "'" + startDate.ToString("yyyy-MM-dd") + "'").Replace("@EndDate", "'" + endDate.ToString("yyyy-MM-dd") + "'");
 
 
                 foreach (var fd in request.fieldList)
@@ -105,39 +105,39 @@ namespace belbeDor.ELedger.Socket.Common.Handler.Ledger.Queries.FindError
 
                 foreach (var entryGroup in groupedData)
                 {
-                    foreach (var servis in entryGroup.Entries)
+                    foreach (var line in entryGroup.Entries)
                     {
                         //FirstMonthFirstItemDescriptionControl
-                        if ((servis.EnteredDate.Month == request.FiscalYearStart.Month && closingControl) && (servis.DetailComment != "Açılış Fişi" && servis.DetailComment != "Açilis Fisi"))
+                        if ((line.EnteredDate.Month == request.FiscalYearStart.Month && closingControl) && (line.DetailComment != "Açılış Fişi" && line.DetailComment != "Açilis Fisi"))
                         {
                             errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.InvalidFirstMonthFirstItemDescription));
                         }
 
                         //LastMonthLastItemDescriptionControl
-                        if (servis.EnteredDate.Month == request.FiscalYearEnd.Month && entryGroup == groupedData.Last() && servis.DetailComment != "Kapanış Fişi")
+                        if (line.EnteredDate.Month == request.FiscalYearEnd.Month && entryGroup == groupedData.Last() && line.DetailComment != "Kapanış Fişi")
                         {
                             errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.InvalidLastMonthLastItemDescription));
                         }
 
                         // BalanceControl
-                        if (servis.DebitCreditCode == "C")
+                        if (line.DebitCreditCode == "C")
                         {
-                            creditTotal += servis.Amount;
+                            creditTotal += line.Amount;
                         }
                         else
                         {
-                            debitTotal += servis.Amount;
+                            debitTotal += line.Amount;
                         }
 
                         //DocumentFiscalPeriodControl
-                        if (servis.EnteredDate.Year.ToString() != request.Year || servis.EnteredDate.Month.ToString("D2") != request.Period)
+                        if (line.EnteredDate.Year.ToString() != request.Year || line.EnteredDate.Month.ToString("D2") != request.Period)
                         {
                             errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.InvalidDocumentFiscalPeriod));
 
                         }
 
                         // EnteredDateFiscalYearRangeControl
-                        if (!(servis.EnteredDate >= request.FiscalYearStart && servis.EnteredDate <= request.FiscalYearEnd))
+                        if (!(line.EnteredDate >= request.FiscalYearStart && line.EnteredDate <= request.FiscalYearEnd))
                         {
                             errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.FistalYearDoesNotMatchEnteredDate));
                         }
@@ -145,7 +145,7 @@ namespace belbeDor.ELedger.Socket.Common.Handler.Ledger.Queries.FindError
                         //PaymentMethodControl
                         if(request.PaymentMethodControl)
                         {                          
-                            if (paymetMethodControlMainAccountID.Contains(servis.MainAccountID) && string.IsNullOrEmpty(servis.PaymentMethod))
+                            if (paymetMethodControlMainAccountID.Contains(line.MainAccountID) && string.IsNullOrEmpty(line.PaymentMethod))
                             {
                                 string period = request.Period;
                                 string startDateMonthPeriod = request.FiscalYearStart.Month.ToString("D2");
@@ -162,21 +162,21 @@ namespace belbeDor.ELedger.Socket.Common.Handler.Ledger.Queries.FindError
                         }
                         
                         //TaxNumberControl
-                        if (servis.TaxNumber != request.TaxNumber)
+                        if (line.TaxNumber != request.TaxNumber)
                         {
                             //error
                             errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.InvalidTaxNumber));
                         }
 
                         ////BranchNumberControl
-                        if (request.IsBranch && servis.BranchNumber != request.BranchNumber)
+                        if (request.IsBranch && line.BranchNumber != request.BranchNumber)
                         {
                             //error
                             errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.InvalidBranchNumber));
                         }
 
                         //EnteredByControl
-                        int enteredByLenght = !string.IsNullOrEmpty(servis.EnteredBy) ? servis.EnteredBy.Length : 0;
+                        int enteredByLenght = !string.IsNullOrEmpty(line.EnteredBy) ? line.EnteredBy.Length : 0;
                         if (enteredByLenght < 3)
                         {
                             //error
@@ -184,119 +184,119 @@ namespace belbeDor.ELedger.Socket.Common.Handler.Ledger.Queries.FindError
                         }
 
                         //MainAccountID Control
-                        int mainAccountIDLenght = !string.IsNullOrEmpty(servis.MainAccountID) ? servis.MainAccountID.Length : 0;
+                        int mainAccountIDLenght = !string.IsNullOrEmpty(line.MainAccountID) ? line.MainAccountID.Length : 0;
                         if (mainAccountIDLenght < 3)
                         {
                             //error
                             errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.MissingMainAccountID));
                         }
                         int mainAccountIDResult;
-                        if (!int.TryParse(servis.MainAccountID, out mainAccountIDResult))
+                        if (!int.TryParse(line.MainAccountID, out mainAccountIDResult))
                         {
                             //error
                             errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.InvalidMainAccountIDFormat));
                         }
 
                         //DebitCreditCodeControl
-                        if (string.IsNullOrEmpty(servis.DebitCreditCode))
+                        if (string.IsNullOrEmpty(line.DebitCreditCode))
                         {
                             //error
                             errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.MissingDebitCreditCode));
                         }
-                        else if (!debitCreditCodeList.Contains(servis.DebitCreditCode))
+                        else if (!debitCreditCodeList.Contains(line.DebitCreditCode))
                         {
                             //error
                             errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.InvalidDebitCreditCodeFormat));
                         }
 
                         //SubAccountIDFormatControl
-                        if (string.IsNullOrEmpty(servis.SubAccountID))
+                        if (string.IsNullOrEmpty(line.SubAccountID))
                         {
                             //error
                             errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.MissingSubAccountID));
                         }
-                        else if (servis.SubAccountID.Length < 3 || servis.SubAccountID.Substring(0, 3) != servis.MainAccountID)
+                        else if (line.SubAccountID.Length < 3 || line.SubAccountID.Substring(0, 3) != line.MainAccountID)
                         {
                             //error
                             errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.InvalidSubAccountIDFormat));
                         }
 
                         //SubAccountDescriptionControl
-                        if (string.IsNullOrEmpty(servis.SubAccountDescription))
+                        if (string.IsNullOrEmpty(line.SubAccountDescription))
                         {
                             //error
                             errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.MissingSubAccountDescription));
                         }
 
                         //MainAccountDescriptionControl
-                        if (string.IsNullOrEmpty(servis.MainAccountDescription))
+                        if (string.IsNullOrEmpty(line.MainAccountDescription))
                         {
                             //error
                             errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.MissingMainAccountDescription));
                         }
 
                         //AmountFormatControl
-                        if (servis.Amount <= 0)
+                        if (line.Amount <= 0)
                         {
                             errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.InvalidAmountFormat));
                         }
 
                         //DocumentControl
-                        if (servis.DocumentDate != DateTime.MinValue && string.IsNullOrEmpty(servis.DocumentType))
+                        if (line.DocumentDate != DateTime.MinValue && string.IsNullOrEmpty(line.DocumentType))
                         {
                             errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.InvalidDocumentType));
                         }
-                        if ((servis.DocumentType == "invoice" || servis.DocumentType == "other"))
+                        if ((line.DocumentType == "invoice" || line.DocumentType == "other"))
                         {
-                            if(string.IsNullOrEmpty(servis.DocumentNumber))
+                            if(string.IsNullOrEmpty(line.DocumentNumber))
                             {
                                 errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.InvalidDocumentTypeFormat));
                             }
 
-                            if(servis.DocumentDate == DateTime.MinValue)
+                            if(line.DocumentDate == DateTime.MinValue)
                             {
                                 errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.InvalidDocumentTypeFormat));
                             }
 
-                            if ((entryGroup.EnteredDate - servis.DocumentDate)?.Days > 10 || (servis.DocumentDate - entryGroup.EnteredDate)?.Days > 10)
+                            if ((entryGroup.EnteredDate - line.DocumentDate)?.Days > 10 || (line.DocumentDate - entryGroup.EnteredDate)?.Days > 10)
                             {
                                 errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.InvalidTransactionDate));
                             }
                         }
-                        if (!string.IsNullOrEmpty(servis.DocumentNumber) && string.IsNullOrEmpty(servis.DocumentType))
+                        if (!string.IsNullOrEmpty(line.DocumentNumber) && string.IsNullOrEmpty(line.DocumentType))
                         {
                             errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.MissingDocumentType));
                         }
-                        if (servis.DocumentType == "other" && string.IsNullOrEmpty(servis.DocumentTypeDescription))
+                        if (line.DocumentType == "other" && string.IsNullOrEmpty(line.DocumentTypeDescription))
                         {
                             errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.MissingDocumentTypeDescription));
                         }
-                        if (!string.IsNullOrEmpty(servis.DocumentNumber))
+                        if (!string.IsNullOrEmpty(line.DocumentNumber))
                         {
                             documentCount++;
                             control = true;
-                            if (!controlDocumentNumbers.Contains(servis.DocumentNumber))
+                            if (!controlDocumentNumbers.Contains(line.DocumentNumber))
                             {
-                                controlDocumentNumbers.Add(servis.DocumentNumber);
+                                controlDocumentNumbers.Add(line.DocumentNumber);
                             }
 
                         }
-                        if (!string.IsNullOrEmpty(servis.DocumentType) && !controlDocumentType.Contains(servis.DocumentType))
+                        if (!string.IsNullOrEmpty(line.DocumentType) && !controlDocumentType.Contains(line.DocumentType))
                         {
-                            controlDocumentType.Add(servis.DocumentType);
+                            controlDocumentType.Add(line.DocumentType);
                         }
-                        if (!string.IsNullOrEmpty(servis.PaymentMethod) && !controlPaymentMethodType.Contains(servis.PaymentMethod))
+                        if (!string.IsNullOrEmpty(line.PaymentMethod) && !controlPaymentMethodType.Contains(line.PaymentMethod))
                         {
-                            controlPaymentMethodType.Add(servis.PaymentMethod);
+                            controlPaymentMethodType.Add(line.PaymentMethod);
                         }
 
                         //EntryNumberControl
 
-                        if (string.IsNullOrEmpty(servis.EntryNumberCounter))
+                        if (string.IsNullOrEmpty(line.EntryNumberCounter))
                         {
-                            servis.EntryNumberCounter = "0";
+                            line.EntryNumberCounter = "0";
                         }
-                        if (!int.TryParse(servis.EntryNumberCounter, out int entryNumberCounter))
+                        if (!int.TryParse(line.EntryNumberCounter, out int entryNumberCounter))
                         {
                             errors.Add(CreateError.Create(entryGroup.EntryNumber, ErrorCodes.InvalidEntryNumberCounter));
                         }
@@ -308,7 +308,7 @@ namespace belbeDor.ELedger.Socket.Common.Handler.Ledger.Queries.FindError
                             entryNumberCounterControl = false;
                         }
                         productCount++;
-                        servis.LineNumber = productCount.ToString();
+                        line.LineNumber = productCount.ToString();
                     }
 
                     closingControl = false;
